@@ -13,6 +13,13 @@ internal sealed record ControllerActionDef(
     bool AllowAxis,
     bool GuitarOnly = false);
 
+internal sealed record KeyboardActionDef(
+    string Group,
+    string ActionKey,
+    string Label,
+    Color? DotColor,
+    string DefaultKeys);
+
 internal static class InputMapping
 {
     /// <summary>
