@@ -67,6 +67,29 @@ internal sealed class ControllerBridge : IDisposable
         }
     }
 
+    public unsafe List<ControllerDeviceInfo> ListDevices()
+    {
+        var devices = new List<ControllerDeviceInfo>();
+        if (_brList is null)
+            return devices;
+
+        const int capacity = 16;
+        var buffer = stackalloc BR_Device[capacity];
+        var count = Math.Min(_brList(buffer, capacity), capacity);
+        for (var i = 0; i < count; i++)
+        {
+            var device = buffer + i;
+            devices.Add(new ControllerDeviceInfo(
+                ReadUtf8Fixed(device->id, 128),
+                ReadUtf8Fixed(device->name, 256),
+                device->buttons,
+                device->axes,
+                device->hats));
+        }
+
+        return devices;
+    }
+
     public unsafe bool TryReadState(string deviceId, out BR_State state)
     {
         state = default;
