@@ -99,8 +99,7 @@ internal sealed class ControllerBridge : IDisposable
         // Pins the out struct so the native call can write into it directly.
         fixed (BR_State* statePtr = &state)
         {
-            var brReadFunc = _brRead;
-            return brReadFunc(deviceId, statePtr) != 0;
+            return _brRead(deviceId, statePtr) != 0;
         }
     }
 
@@ -116,8 +115,7 @@ internal sealed class ControllerBridge : IDisposable
             var bufferSize = 64;
             var buffer = stackalloc byte[bufferSize];
 
-            var brLabelFunc = _brLabel;
-            if (brLabelFunc(deviceId, token, buffer, bufferSize) != 0)
+            if (_brLabel(deviceId, token, buffer, bufferSize) != 0)
             {
                 var label = ReadUtf8Fixed(buffer, bufferSize);
                 if (!string.IsNullOrWhiteSpace(label))
