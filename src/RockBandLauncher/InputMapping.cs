@@ -277,7 +277,7 @@ internal static class InputMapping
 
         // NumPad3 becomes "Numpad3". Digit keys and numpad keys yield different tokens.
         if (keyCode >= Keys.NumPad0 && keyCode <= Keys.NumPad9)
-            return $"Numpad{(int)(keyCode - Keys.NumPad0)}";
+            return $"Numpad{keyCode - Keys.NumPad0}";
 
         // Keys.Enter and Keys.Return share one value. The token is "Return", which
         // FormatKeyForDisplay shows as "Enter".
