@@ -19,10 +19,10 @@ public class MainFormTests
             Assert.Equal("Unassigned", Slots(form, "keybind_x", 0)[0].Text);
 
             // Tab would move the focus were the capture not to take it first.
-            Press(form, Slots(form, "keybind_b", 0)[0], Keys.Tab);
+            Press(Slots(form, "keybind_b", 0)[0], Keys.Tab);
             Assert.Equal(4, Slots(form, "keybind_b", 0).Count(button => button.Text == "Tab"));
 
-            Press(form, Slots(form, "keybind_dpad_up", 1)[0], Keys.Escape);
+            Press(Slots(form, "keybind_dpad_up", 1)[0], Keys.Escape);
             Assert.Equal("Unassigned", Slots(form, "keybind_dpad_up", 1)[0].Text);
             Assert.Contains("can't be bound", form.Status.Text);
 
@@ -85,7 +85,7 @@ public class MainFormTests
         form.PadButtons.Single(button => ((ControllerActionDef)button.Tag).ActionKey == actionKey);
 
     // Clicks the slot, then sends the key down as Windows Forms receives it from the keyboard.
-    private static void Press(MainForm form, Button slot, Keys key)
+    private static void Press(Button slot, Keys key)
     {
         slot.PerformClick();
         var message = Message.Create(slot.Handle, 0x100 /* WM_KEYDOWN */, (IntPtr)key, IntPtr.Zero);
